@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
@@ -102,5 +103,27 @@ public abstract class Scene : IDisposable
         return player;
     }
 
-    protected void Aim(Vector3 at) => Cam.transform.forward = (at - Cam.transform.position).normalized;
+    /// <summary>Turns the ghost to the point and lets its target be scanned again.</summary>
+    protected void Aim(Vector3 at)
+    {
+        Cam.transform.forward = (at - Cam.transform.position).normalized;
+        Frames(25);
+    }
+
+    protected float Power
+    {
+        get => Cam.Power;
+        set => typeof(SpectatorCamController).GetField("power", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Cam, value);
+    }
+
+    /// <summary>Hands what one machine sent to another, as the network would, then clears it.</summary>
+    protected static void Carry(NetworkManager from, NetworkManager to, ulong sender)
+    {
+        NetworkManager current = NetworkManager.Singleton;
+        NetworkManager.Singleton = to;
+        foreach (var (name, _, bytes) in from.CustomMessagingManager.Sent.ToArray())
+            to.CustomMessagingManager.Receive(name, sender, bytes);
+        from.CustomMessagingManager.Sent.Clear();
+        NetworkManager.Singleton = current;
+    }
 }
