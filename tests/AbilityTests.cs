@@ -75,6 +75,7 @@ public class AbilityTests : Scene
         Aim(Ahead);
         Press("e");
         Assert.False(mine.mineActivated);
+        Assert.Equal(65f, Power);
         Frames(590);
         Assert.False(mine.mineActivated);
         Frames(20); // TurnOffTime 10 s
