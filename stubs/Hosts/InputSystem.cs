@@ -9,13 +9,8 @@ namespace UnityEngine.InputSystem
     {
         private readonly string binding; // a key path such as "<Keyboard>/e"
 
-        public InputAction(string name = null, string binding = null)
-        {
-            this.name = name;
-            this.binding = binding;
-        }
+        public InputAction(string name = null, string binding = null) => this.binding = binding;
 
-        public string name { get; }
         private string Key => binding.Substring(binding.LastIndexOf('/') + 1);
 
         public bool WasPressedThisFrame() => Keyboard.current[Key].wasPressedThisFrame;
@@ -25,7 +20,7 @@ namespace UnityEngine.InputSystem
     public class Keyboard
     {
         private readonly Dictionary<string, KeyControl> keys = new();
-        public static Keyboard current { get; set; } = new();
+        public static Keyboard current { get; } = new();
 
         public KeyControl this[string key] => keys.TryGetValue(key, out KeyControl k) ? k : keys[key] = new KeyControl();
         public KeyControl eKey => this["e"];

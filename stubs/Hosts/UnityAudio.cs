@@ -10,12 +10,10 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int frequency { get; private set; }
         private float[] data;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, frequency = frequency, data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] source, int offsetSamples)
         {

@@ -68,9 +68,6 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => transform.GetComponent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-
         internal override void Kill()
         {
             base.Kill();

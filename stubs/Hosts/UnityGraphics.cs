@@ -24,16 +24,15 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => pixels = new Color32[width * height];
-        public Color32[] pixels { get; private set; }
-        public void SetPixels32(Color32[] colors) => pixels = colors;
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
+        public void SetPixels32(Color32[] colors) { } // nothing is drawn
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public enum RenderMode { ScreenSpaceOverlay }
