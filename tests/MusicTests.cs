@@ -31,7 +31,7 @@ public class MusicTests : Scene
         Assert.Equal("music1", Playing());
         Assert.Equal(0.5f, Music.time); // resumed where it was
 
-        Plugin.ModConfig.MusicVolume.Value = 0.2f;
+        Cfg.MusicVolume.Value = 0.2f;
         Frames(15);
         Assert.Equal(0.2f, Music.volume);
 
