@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using System.Reflection;
-using Poltergeist;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -27,7 +26,7 @@ public class PanelAndLogTests : Scene
         Cfg.HeaderColorText.Value = "not a colour";
         Assert.Contains("<color=#FFD91A>Poltergeist Plus", Panel);
 
-        typeof(SpectatorCamController).GetField("controlsHidden", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Cam, true);
+        Reflect.SetField(Cam, "controlsHidden", true);
         Cam.GetComponent<TMP_Text>().text = "";
         Cam.UpdateControlText();
         Assert.Equal("", Panel);

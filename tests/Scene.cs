@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
@@ -113,7 +112,7 @@ public abstract class Scene : IDisposable
     protected float Power
     {
         get => Cam.Power;
-        set => typeof(SpectatorCamController).GetField("power", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Cam, value);
+        set => Reflect.SetField(Cam, "power", value);
     }
 
     /// <summary>Hands what one machine sent to another, as the network would, then clears it.</summary>

@@ -17,12 +17,10 @@ internal static class WorldLights
     private static readonly Dictionary<Light, Color> Original = new Dictionary<Light, Color>();
     private static Light[] _ghostLights;
     private static Color _tint;
-    private static bool _active;
     private static float _nextScan;
 
     public static void SetActive(bool on, Color tint, Light[] ghostLights)
     {
-        _active = on;
         _tint = tint;
         _ghostLights = ghostLights;
         if (on)
@@ -47,9 +45,10 @@ internal static class WorldLights
         }
     }
 
+    /// <summary>Called each frame while the lights are tinted.</summary>
     public static void Tick()
     {
-        if (_active && Time.unscaledTime >= _nextScan) Scan();
+        if (Time.unscaledTime >= _nextScan) Scan();
     }
 
     private static void Scan()
