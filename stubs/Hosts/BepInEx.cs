@@ -189,18 +189,20 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                T clamped = Description?.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
+                T clamped = Clamped(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
                 ConfigFile.OnSettingChanged(this);
             }
         }
 
+        private T Clamped(T read) => Description?.AcceptableValues is { } range ? (T)range.Clamp(read) : read;
+
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         internal override void SetSerializedValue(string text)
         {
-            try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+            try { value = Clamped((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
             catch (FormatException) { } // an unreadable value keeps the default
         }
     }
