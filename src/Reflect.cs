@@ -84,11 +84,12 @@ namespace PoltergeistPlus
             return false;
         }
 
-        /// <summary>Read a private field, or the given default if it is gone.</summary>
+        /// <summary>Read a private field, or the given default if it is gone or no longer a T.</summary>
         public static T GetField<T>(object target, string name, T fallback)
         {
             FieldInfo f = FindField(target.GetType(), name);
             if (f == null) { WarnMissing(target.GetType(), name); return fallback; }
+            if (!typeof(T).IsAssignableFrom(f.FieldType)) { WarnMissing(target.GetType(), name + " as " + typeof(T).Name); return fallback; }
             return (T)f.GetValue(target);
         }
 
@@ -103,8 +104,16 @@ namespace PoltergeistPlus
         {
             FieldInfo f = FindField(target.GetType(), name);
             if (f == null) { WarnMissing(target.GetType(), name); return false; }
-            f.SetValue(target, value);
-            return true;
+            try
+            {
+                f.SetValue(target, value);
+                return true;
+            }
+            catch (ArgumentException e)
+            {
+                Plugin.Log.LogWarning(target.GetType().Name + "." + name + " could not be set: " + e.Message);
+                return false;
+            }
         }
 
         private static void WarnMissing(Type type, string member)

@@ -131,6 +131,18 @@ public class AbilityTests : Scene
         Assert.Contains(("A presence energizes you", ""), Hud.Tips);
     }
 
+    private class UpdatedPlayer { private int sprintMeter = 3; }
+
+    [Fact]
+    public void AFieldWhoseTypeChangedReadsAsTheFallbackAndIsNotWritten()
+    {
+        var player = new UpdatedPlayer();
+        Assert.Equal(0.5f, Reflect.GetField(player, "sprintMeter", 0.5f));
+        Assert.False(Reflect.SetField(player, "sprintMeter", 1f));
+        Assert.Equal(3, Reflect.GetFieldObject(player, "sprintMeter"));
+        Assert.Contains(Log, line => line.StartsWith("[Warning]") && line.Contains("sprintMeter"));
+    }
+
     [Fact]
     public void BlockedTargetsSayWhyAndPressingSpendsNothing()
     {
