@@ -131,7 +131,7 @@ public class AbilityTests : Scene
         Assert.Contains(("A presence energizes you", ""), Hud.Tips);
     }
 
-    private class UpdatedPlayer { private int sprintMeter = 3; }
+    private class UpdatedPlayer { public int sprintMeter = 3; }
 
     [Fact]
     public void AFieldWhoseTypeChangedReadsAsTheFallbackAndIsNotWritten()
