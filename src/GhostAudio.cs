@@ -146,9 +146,9 @@ namespace PoltergeistPlus
 
         private void Update()
         {
-            long __pt = PerfMonitor.Begin();
+            long t = PerfMonitor.Begin();
             UpdateInner();
-            PerfMonitor.End(__pt);
+            PerfMonitor.End(t);
         }
         private void UpdateInner()
         {
