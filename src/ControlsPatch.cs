@@ -21,18 +21,17 @@ namespace PoltergeistPlus
 
         public static void Install(Harmony harmony)
         {
-            MethodInfo update = AccessTools.Method(typeof(SpectatorCamController), "UpdateControlText");
-            _updateMethod = update;
+            _updateMethod = AccessTools.Method(typeof(SpectatorCamController), "UpdateControlText");
             _textField = AccessTools.Field(typeof(SpectatorCamController), "controlsText");
             _hiddenField = AccessTools.Field(typeof(SpectatorCamController), "controlsHidden");
-            if (update == null || _textField == null || _hiddenField == null)
+            if (_updateMethod == null || _textField == null || _hiddenField == null)
             {
                 Plugin.Log.LogWarning("Could not hook Poltergeist's controls list; the music keys won't be listed.");
                 return;
             }
 
             MethodInfo postfix = typeof(ControlsPatch).GetMethod(nameof(Postfix), BindingFlags.NonPublic | BindingFlags.Static);
-            harmony.Patch(update, postfix: new HarmonyMethod(postfix));
+            harmony.Patch(_updateMethod, postfix: new HarmonyMethod(postfix));
         }
 
         /// <summary>Rebuild now, instead of waiting for Poltergeist to reopen the panel.</summary>

@@ -127,7 +127,7 @@ internal static class GhostGlow
                         _lightsDirty = true;
                     }
                 }
-                if (_lightsDirty || (object)lights != _styledFor) StyleLights(lights, cfg);
+                if (_lightsDirty || lights != _styledFor) StyleLights(lights, cfg);
 
                 if (_lightStateDirty || _polling)
                 {
